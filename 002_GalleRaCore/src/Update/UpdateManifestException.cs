@@ -1,0 +1,8 @@
+namespace GalleRa.Core.Update;
+
+public sealed class UpdateManifestException : Exception
+{
+    public UpdateManifestException(string message) : base(message)
+    {
+    }
+}
