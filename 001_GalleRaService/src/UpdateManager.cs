@@ -31,7 +31,7 @@ public sealed class UpdateManager
 
     public UpdateManager(ILogger<UpdateManager> log) => _log = log;
 
-    private static string DataDir =>
+    internal static string DataDir =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GalleRa");
 
     private static string UpdatesDir => Path.Combine(DataDir, "updates");

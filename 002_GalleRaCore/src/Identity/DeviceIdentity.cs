@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 
 namespace GalleRa.Core.Identity;
@@ -48,4 +49,8 @@ public sealed partial class DeviceIdentity
         File.WriteAllText(file, fresh);
         return fresh;
     }
+
+    // The nonce comes from a cryptographic source so ids cannot be guessed from one another.
+    private static string Generate() =>
+        $"{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}_{RandomNumberGenerator.GetString(Chars, 24)}";
 }
