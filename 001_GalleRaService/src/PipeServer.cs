@@ -78,7 +78,7 @@ public sealed class PipeServer : BackgroundService
                 NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, options);
 
         // The service runs as SYSTEM and the app as the user: users may read and write, and only
-        // SYSTEM may create instances, so no other process can take over the pipe's name.
+        // SYSTEM may create instances, so no user process can add a server instance of its own.
         var security = new PipeSecurity();
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
             PipeAccessRights.ReadWrite, AccessControlType.Allow));
