@@ -23,6 +23,7 @@ public sealed class ApiTests
 
         now += TimeSpan.FromSeconds(1);
         Assert.Equal([0, 1, 2], api.Order());
+        Assert.All(ApiEndpoints.DefaultBases, b => Assert.StartsWith("https://", b));
     }
 
     [Fact]

@@ -23,6 +23,8 @@ public sealed class ServerListTests
         Assert.Equal("Germany (Frankfurt)", RegionLabels.For(new() { Region = "eu-central-1" }, CultureInfo.GetCultureInfo("fr-FR")));
         Assert.Equal("İstanbul", RegionLabels.For(new() { Region = "tr-ist-1", LocationLabel = "İstanbul", ServerName = "ist-1" }, tr));
         Assert.Equal("ist-1", RegionLabels.For(new() { Region = "tr-ist-1", ServerName = "ist-1" }, tr));
+        Assert.Equal("İtalya (Milano)", RegionLabels.For(new() { Region = "eu-south-1" }, tr));
+        Assert.Equal("Switzerland (Zurich)", RegionLabels.For(new() { Region = "eu-central-2" }, CultureInfo.InvariantCulture));
         Assert.Equal("日本（东京 3）", RegionLabels.WithIndex("日本（东京）", 3));
         Assert.Equal("Singapore 2", RegionLabels.WithIndex("Singapore", 2));
     }
@@ -31,6 +33,7 @@ public sealed class ServerListTests
     public void RegionFlags_KnownRegionsOnly()
     {
         Assert.Equal("us", RegionFlags.CountryCode("us-west-2"));
+        Assert.Equal(("it", "ch"), (RegionFlags.CountryCode("eu-south-1"), RegionFlags.CountryCode("eu-central-2")));
         Assert.Null(RegionFlags.CountryCode("US-EAST-1"));
         Assert.Null(ServerLocation.CreateAutomatic("Önerilen").CountryCode);
     }

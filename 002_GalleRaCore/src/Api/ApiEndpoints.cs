@@ -11,8 +11,8 @@ public sealed class ApiEndpoints
     public static readonly IReadOnlyList<string> DefaultBases =
     [
         "https://api.tunnelservice.example",
-        "http://203.0.113.10:8230",
-        "http://203.0.113.11:8230",
+        "https://203.0.113.10:8230",
+        "https://203.0.113.11:8230",
     ];
 
     /// <summary>How long we stay on a fallback base before re-trying the primary.</summary>
