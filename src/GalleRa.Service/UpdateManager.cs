@@ -89,8 +89,8 @@ public sealed class UpdateManager
             http.DefaultRequestHeaders.UserAgent.ParseAdd($"GalleRa-Service/{CurrentVersion}");
 
             // Cache-buster query so a stale copy of the manifest is not served.
-            var manifestJson = await http.GetStringAsync($"https://updates.example/downloads/update-windows.json?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}");
-            var manifest = UpdateManifest.Parse(manifestJson, "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEIsyVGUab3tST5l09ZqLkhvcQ0HG7\nstJ/jtV4PBo6ew9Mgr0JN9ruVRoVlt8KRSZCBGP5MDsY79Bu0BR983tVQw==\n-----END PUBLIC KEY-----");
+            var manifestJson = await http.GetStringAsync($"{UpdateManifest.ManifestUrl}?t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}");
+            var manifest = UpdateManifest.Parse(manifestJson);
             if (!manifest.IsNewerThan(CurrentVersion))
             {
                 Set(UpdatePhase.Failed, error: "not_newer");
