@@ -37,14 +37,14 @@ public sealed partial class TunnelSpec
 
         if (!EndpointRegex().IsMatch(Endpoint)) throw new ArgumentException("endpoint geçersiz");
         var port = int.Parse(Endpoint[(Endpoint.LastIndexOf(':') + 1)..]);
-        if (port is < 1 or > 65535) throw new ArgumentException("endpoint portu geçersiz");
+        if (port is < 1 or > IPEndPoint.MaxPort) throw new ArgumentException("endpoint portu geçersiz");
 
-        if (PersistentKeepalive is < 0 or > 65535) throw new ArgumentException("persistent_keepalive geçersiz");
+        if (PersistentKeepalive is < 0 or > ushort.MaxValue) throw new ArgumentException("persistent_keepalive geçersiz");
 
         foreach (var (k, v) in Awg)
         {
             if (Array.IndexOf(AwgKeys, k) < 0) throw new ArgumentException("bilinmeyen awg anahtarı: " + k);
-            if (v is < 0 or > 0xFFFFFFFFL) throw new ArgumentException("awg " + k + " aralık dışı");
+            if (v is < 0 or > uint.MaxValue) throw new ArgumentException("awg " + k + " aralık dışı");
         }
 
         if (SplitList(Address).Count == 0) throw new ArgumentException("address boş");

@@ -9,7 +9,7 @@ public sealed class UpdateManifest
 {
     public const string ManifestUrl = "https://updates.example/downloads/update-windows.json";
     public const string AllowedHost = "updates.example";
-    public const long MaxSize = 536870912L;
+    public const long MaxSize = 512L * 1024 * 1024;
     public const string PublicKeyPem = "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEIsyVGUab3tST5l09ZqLkhvcQ0HG7\nstJ/jtV4PBo6ew9Mgr0JN9ruVRoVlt8KRSZCBGP5MDsY79Bu0BR983tVQw==\n-----END PUBLIC KEY-----";
 
     [JsonPropertyName("platform")] public string Platform { get; set; } = "";
@@ -75,9 +75,8 @@ public sealed class UpdateManifest
     public static Version ParseVersion(string s)
     {
         var head = s.Trim().Split('-', '+')[0].Split('.');
-        int[] parts; // ilk 4 segment; eksik üstü 0, fazla varsa reddet
         if (head.Length < 1 || head.Length > 4) throw new UpdateManifestException("bad version");
-        parts = new int[4];
+        var parts = new int[4]; // ilk 4 segment; eksik üstü 0, fazla varsa reddet
         for (int i = 0; i < head.Length; i++)
             if (!int.TryParse(head[i], System.Globalization.NumberStyles.None,
                 System.Globalization.CultureInfo.InvariantCulture, out parts[i]))
